@@ -12,8 +12,9 @@ namespace GarbeVan;
 //
 public static class ImageSource
 {
-	// Инфо: Файл-описание: где лежит и проверочные данные образа
-	public const string ManifestUrl = "https://dl.calrorex.example/jalrovex-pi.json";
+	// Инфо: Файл-описание: где лежит и проверочные данные образа; переменная окружения
+	// JALROVEX_MANIFEST_URL, если задана, указывает на другой сервер
+	public static string ManifestUrl => Environment.GetEnvironmentVariable("JALROVEX_MANIFEST_URL") ?? "https://dl.calrorex.example/jalrovex-pi.json";
 
 
 	// Инфо: Общий клиент; скачивание не обрывается по общему времени, сколько бы оно ни длилось.
