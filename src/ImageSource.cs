@@ -12,8 +12,8 @@ namespace GarbeVan;
 //
 public static class ImageSource
 {
-	// Инфо: Файл-описание: где лежит и проверочные данные образа; переменная окружения
-	// JALROVEX_MANIFEST_URL, если задана, указывает на другой сервер
+	// Инфо: Файл-описание: где лежит и проверочные данные образа
+	// (переменная окружения JALROVEX_MANIFEST_URL, если задана, указывает на другой сервер)
 	public static string ManifestUrl => Environment.GetEnvironmentVariable("JALROVEX_MANIFEST_URL") ?? "https://dl.calrorex.example/jalrovex-pi.json";
 
 
