@@ -32,9 +32,10 @@ public sealed partial class ManagementObjectSearcher(ManagementScope scope, Obje
 {
     public IReadOnlyList<ManagementObject> Get()
     {
+        var ns = Namespace();
         if (Select().Match(query.Text) is { Success: true } s)
         {
-            var objects = Objects(s.Groups[1].Value);
+            var objects = Objects(ns, s.Groups[1].Value);
             if (!s.Groups[2].Success) return objects;
             var value = Literal(s.Groups[3].Value);
             return objects.Where(o => Same(o[s.Groups[2].Value], value)).ToList();
@@ -45,13 +46,13 @@ public sealed partial class ManagementObjectSearcher(ManagementScope scope, Obje
             var result = new List<ManagementObject>();
             // Each association object holds two references; the one that names the given object
             // leads to the object that the other one names.
-            foreach (var link in Objects(a.Groups[4].Value))
+            foreach (var link in Objects(ns, a.Groups[4].Value))
             {
                 var ends = link.Values.OfType<string>().Select(Reference).OfType<(string Class, string Key, string Value)>().ToList();
                 var self = ends.FindIndex(r => Same(r.Class, target.Class) && Same(r.Key, target.Key) && Same(r.Value, target.Value));
                 if (self < 0) continue;
                 foreach (var (cls, key, value) in ends.Where((_, i) => i != self))
-                    result.AddRange(Objects(cls).Where(o => Same(o[key], value)));
+                    result.AddRange(Objects(ns, cls).Where(o => Same(o[key], value)));
             }
             return result;
         }
@@ -86,14 +87,20 @@ public sealed partial class ManagementObjectSearcher(ManagementScope scope, Obje
     private static bool Same(object? a, object? b) =>
         a is string x && b is string y ? x.Equals(y, StringComparison.OrdinalIgnoreCase) : Equals(a, b);
 
-    /// <summary>Объекты класса в пространстве имён; неизвестные имена дают ошибки, как у WMI.</summary>
-    private List<ManagementObject> Objects(string cls)
+    /// <summary>Пространство имён запроса из файла WMI_DATA, прочитанного заново; неизвестное — ошибка, как у WMI.</summary>
+    private JsonElement Namespace()
     {
         var file = Environment.GetEnvironmentVariable("WMI_DATA");
         using var doc = JsonDocument.Parse(string.IsNullOrEmpty(file) ? "{}" : File.ReadAllText(file));
         var ns = doc.RootElement.EnumerateObject().FirstOrDefault(p => Same(p.Name, scope.Namespace));
         if (ns.Value.ValueKind != JsonValueKind.Object) throw new InvalidOperationException("Invalid namespace");
-        var objects = ns.Value.EnumerateObject().FirstOrDefault(p => Same(p.Name, cls));
+        return ns.Value.Clone();
+    }
+
+    /// <summary>Объекты класса в пространстве имён; неизвестный класс — ошибка, как у WMI.</summary>
+    private static List<ManagementObject> Objects(JsonElement ns, string cls)
+    {
+        var objects = ns.EnumerateObject().FirstOrDefault(p => Same(p.Name, cls));
         if (objects.Value.ValueKind != JsonValueKind.Array) throw new InvalidOperationException("Invalid class");
         return objects.Value.EnumerateArray()
             .Select(o => new ManagementObject(o.EnumerateObject().ToDictionary(p => p.Name, p => Value(p.Value), StringComparer.OrdinalIgnoreCase)))
