@@ -31,12 +31,12 @@ public static class ImageSource
 		Http.DefaultRequestHeaders.UserAgent.ParseAdd("JalroVex-Writer/1.0");
 	}
 
-	// Инфо: (св):(к) Где лежать скачанному образу (часть ещё недокачанного, отсюда же продолжает)
+	// Инфо: Где лежать скачанному образу (часть ещё недокачанного, отсюда же продолжает)
 	//
 	public static string CacheDir => Path.Combine(
 		Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalroRex", "JalroVex");
 
-	// Инфо: (с)Ф(Ф):(к) Получить с сервера файл-описание образа
+	// Инфо: Получить с сервера файл-описание образа
 	//
 	public static async Task<ImageInfo> GetInfo(CancellationToken ct)
 	{
@@ -53,7 +53,7 @@ public static class ImageSource
 		return info;
 	}
 
-	// Инфо: (с)Ф(Ф):(к) Привести кэш к состоянию "всё ок": уже скачанный файл нужного размера
+	// Инфо: Привести кэш к состоянию "всё ок": уже скачанный файл нужного размера
 	// проверяем по SHA, недокачанный остаётся и будет продолжен, прочие файлы в кэше — под нож
 	public static async Task<ImageFile> Ensure(ImageInfo info, Action<long, long, double> progress,
 	                                           Action<string> status, CancellationToken ct)
@@ -116,7 +116,7 @@ public static class ImageSource
 		return new ImageFile(file, 0, info.Size);
 	}
 
-	// Инфо: (с)IO:Ф(Ф):(к) Качать образ в .part-файл, докачивая его с того места, где оборвалось
+	// Инфо: Качать образ в .part-файл, докачивая его с того места, где оборвалось
 	private static async Task Download(ImageInfo info, string part, Action<long, long, double> progress,
 	                                   Action<string> status, CancellationToken ct)
 	{
@@ -187,7 +187,7 @@ public static class ImageSource
 		}
 	}
 
-	// Инфо: (с)Ф(Ф)(к) Контрольная сумма файла, чтобы не записать битый образ
+	// Инфо: Контрольная сумма файла, чтобы не записать битый образ
 	//
 	private static async Task<string> Sha(string path, long total, Action<long, long, double> progress, CancellationToken ct)
 	{
