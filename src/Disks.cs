@@ -198,7 +198,7 @@ public static class Disks
 
     private static string Letters(int disk)
     {
-        var parts = new SortedSet<string>();
+        var letters = new SortedSet<string>();
         try
         {
             using var s = new ManagementObjectSearcher(Storage, new ObjectQuery($"SELECT DriveLetter FROM MSFT_Partition WHERE DiskNumber = {disk}"));
@@ -206,13 +206,13 @@ public static class Disks
             {
                 // A partition with no letter returns '\0' or a space, which IsLetter rejects.
                 var c = Convert.ToChar(p["DriveLetter"] ?? '\0');
-                if (char.IsLetter(c)) parts.Add(c + ":");
+                if (char.IsLetter(c)) letters.Add(c + ":");
             }
         }
         catch { /* нет MSFT_Partition — спросим cimv2 */ }
         // cimv2 is asked only when MSFT_Partition failed or gave no letters; the set keeps letters
         // sorted and unique.
-        if (parts.Count == 0)
+        if (letters.Count == 0)
         {
             try
             {
@@ -221,14 +221,14 @@ public static class Disks
                 {
                     using var q = new ManagementObjectSearcher(Cimv2,
                         new ObjectQuery($"ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{Wql(Convert.ToString(p["DeviceID"]) ?? "")}'}} WHERE AssocClass = Win32_LogicalDiskToPartition"));
-                    foreach (ManagementObject l in q.Get()) parts.Add((string)l["DeviceID"]);
+                    foreach (ManagementObject l in q.Get()) letters.Add((string)l["DeviceID"]);
                 }
             }
             catch { }
         }
         // Multiple letters come out space-separated, for example "E: F:"; no letters gives an
         // empty string.
-        return string.Join(" ", parts);
+        return string.Join(" ", letters);
     }
 
     /// <summary>Экранирует значение для строкового литерала WQL.</summary>
