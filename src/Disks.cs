@@ -129,7 +129,7 @@ public static class Disks
                 var d = Get(Convert.ToInt32(m["Number"]));
                 d.Name = ((string?)m["FriendlyName"] ?? "").Trim();
                 d.Size = Convert.ToInt64(m["Size"] ?? 0L);
-                d.Bus = Convert.ToUInt16(m["BusType"] ?? (ushort)0);
+                d.Bus = Convert.ToUInt16(m["BusType"] ?? 0);
                 // Признаки системного диска. Что не помечено этими и подходит под «карта» —
                 // попадёт в список, а перепутать карту с боевым диском совесть не позволяет.
                 if (m["IsSystem"] is true) d.MarkSystem("Windows: системный");
